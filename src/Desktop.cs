@@ -49,7 +49,7 @@ namespace DomainVpn
 
         Connection connection;
         ManagedClient managed;
-        RoutingEngine routingEngine;
+        SplitEngine routingEngine;
         SplitSettings routing = new SplitSettings();
         bool routingInvalid;
 
@@ -141,7 +141,7 @@ namespace DomainVpn
                 LayoutContent();
             };
 
-            routingEngine = new RoutingEngine(() => routing,
+            routingEngine = new SplitEngine(() => routing,
                 () => managed == null ? null : new Uri(managed.Account.Origin).Host);
             connection = new Connection(new SystemResolver(), routingEngine,
                 () => DateTime.UtcNow);

@@ -44,7 +44,7 @@ namespace DomainVpn {
             return Path.GetFullPath(value.Replace('/', '\\'));
         }
         public string Summary {
-            get { switch (Mode) { case SplitMode.AllExcept: return "Весь трафик через VPN"; case SplitMode.OnlySelected: return "Только выбранное через VPN"; default: return "Выбранное без VPN"; } }
+            get { switch (Mode) { case SplitMode.AllVpn: return "Весь трафик через VPN"; case SplitMode.OnlySelected: return "Только выбранное через VPN"; default: return "Выбранное без VPN"; } }
         }
     }
 
@@ -110,7 +110,7 @@ namespace DomainVpn {
             rules.Add("IP-CIDR6,::1/128,DIRECT,no-resolve");
             rules.Add("IP-CIDR6,fe80::/10,DIRECT,no-resolve");
             if (!hasIpv6) rules.Add("IP-CIDR6,::/0,REJECT,no-resolve");
-            if (settings.Mode != SplitMode.AllExcept) {
+            if (settings.Mode != SplitMode.AllVpn) {
                 string target = settings.Mode == SplitMode.OnlySelected ? "VPN" : "DIRECT";
                 foreach (string app in settings.Apps) rules.Add("PROCESS-PATH," + app + "," + target);
                 foreach (string site in settings.Sites) rules.Add("DOMAIN-SUFFIX," + site + "," + target);
