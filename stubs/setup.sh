@@ -1,0 +1,35 @@
+#!/bin/sh
+# Sets this machine up for EvriTro's runs and tests under Mono; idempotent; not part of the product.
+# Installs Mono and Xvfb, maps dns.example to this machine, makes a local CA and a dns.example certificate that Mono
+# trusts, builds EvriTro, its tests and the stand-ins, puts the stand-ins beside each EvriTro.exe and starts the
+# control stand-in on 127.0.0.1:443.
+set -e
+cd "$(dirname "$0")/.."
+missing=""
+for package in mono-devel libgdiplus xvfb xauth openssl gcc; do dpkg -s $package >/dev/null 2>&1 || missing="$missing $package"; done
+if [ -n "$missing" ]; then apt-get update -qq; DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null; fi
+grep -q '^127.0.0.1 dns.example$' /etc/hosts || echo '127.0.0.1 dns.example' >> /etc/hosts
+
+out=stubs/out; mkdir -p $out
+if [ ! -f $out/dns.example.crt ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=EvriTro local test CA" -keyout $out/ca.key -out $out/ca.crt 2>/dev/null
+  openssl req -newkey rsa:2048 -nodes -subj "/CN=dns.example" -keyout $out/dns.example.key -out $out/dns.example.csr 2>/dev/null
+  printf 'subjectAltName=DNS:dns.example\nextendedKeyUsage=serverAuth\n' > $out/dns.example.ext
+  openssl x509 -req -days 825 -in $out/dns.example.csr -CA $out/ca.crt -CAkey $out/ca.key -CAcreateserial -extfile $out/dns.example.ext -out $out/dns.example.crt 2>/dev/null
+fi
+cert-sync --user $out/ca.crt >/dev/null
+
+dotnet build -v q -nologo EvriTro.csproj
+dotnet build -v q -nologo tests/EvriTro.Tests.csproj
+dotnet build -v q -nologo stubs/control -o $out/control
+gcc -shared -fPIC -O2 -o $out/libuser32.so stubs/user32.c
+for exe in bin/*/net48/EvriTro.exe tests/bin/*/net48/EvriTro.exe; do
+  folder=$(dirname "$exe"); cp $out/libuser32.so "$folder/"
+  mkdir -p "$folder/engine"; cp stubs/mihomo.sh "$folder/engine/mihomo.exe"
+done
+
+if ! (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null; then
+  nohup dotnet $out/control/Control.dll --contentRoot "$PWD/stubs/control" > $out/control.log 2>&1 &
+  echo $! > $out/control.pid
+  for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null && break; sleep 0.2; done
+fi
