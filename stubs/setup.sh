@@ -12,10 +12,12 @@ grep -q '^127.0.0.1 dns.example$' /etc/hosts || echo '127.0.0.1 dns.example' >> 
 
 out=stubs/out; mkdir -p $out
 if [ ! -f $out/dns.example.crt ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=EvriTro local test CA" -keyout $out/ca.key -out $out/ca.crt 2>/dev/null
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=EvriTro local test CA $(date +%s)" -keyout $out/ca.key -out $out/ca.crt 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=dns.example" -keyout $out/dns.example.key -out $out/dns.example.csr 2>/dev/null
   printf 'subjectAltName=DNS:dns.example\nextendedKeyUsage=serverAuth\n' > $out/dns.example.ext
   openssl x509 -req -days 825 -in $out/dns.example.csr -CA $out/ca.crt -CAkey $out/ca.key -CAcreateserial -extfile $out/dns.example.ext -out $out/dns.example.crt 2>/dev/null
+  # The same certificate for the tests' own TLS node, in the PKCS#12 form that Mono can read.
+  openssl pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout pass:evritro -inkey $out/dns.example.key -in $out/dns.example.crt -out $out/dns.example.p12
 fi
 cert-sync --user $out/ca.crt >/dev/null
 
