@@ -1,4 +1,4 @@
-#!/bin/sh
+#!/bin/bash
 # Sets this machine up for EvriTro's runs and tests under Mono; idempotent; not part of the product.
 # Installs Mono and Xvfb, maps dns.example to this machine, makes a local CA and a dns.example certificate that Mono
 # trusts, builds EvriTro, its tests and the stand-ins, puts the stand-ins beside each EvriTro.exe and starts the
@@ -6,7 +6,7 @@
 set -e
 cd "$(dirname "$0")/.."
 missing=""
-for package in mono-devel libgdiplus xvfb xauth openssl gcc; do dpkg -s $package >/dev/null 2>&1 || missing="$missing $package"; done
+for package in mono-devel ca-certificates-mono libgdiplus xvfb xauth openssl gcc; do dpkg -s $package >/dev/null 2>&1 || missing="$missing $package"; done
 if [ -n "$missing" ]; then apt-get update -qq; DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null; fi
 grep -q '^127.0.0.1 dns.example$' /etc/hosts || echo '127.0.0.1 dns.example' >> /etc/hosts
 
