@@ -19,7 +19,11 @@ if [ ! -f $out/dns.example.crt ]; then
   # The same certificate for the tests' own TLS node, in the PKCS#12 form that Mono can read.
   openssl pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout pass:evritro -inkey $out/dns.example.key -in $out/dns.example.crt -out $out/dns.example.p12
 fi
-cert-sync --user $out/ca.crt >/dev/null
+# One bundle for the machine holds every checkout's CA: cert-sync --user drops the certificates its file lacks, and
+# the control stand-in on 443 may be another checkout's.
+bundle=$HOME/.local/share/evritro-test-ca.crt; mkdir -p "$(dirname $bundle)"
+grep -qF "$(sed -n 6p $out/ca.crt)" $bundle 2>/dev/null || cat $out/ca.crt >> $bundle
+cert-sync --user $bundle >/dev/null
 
 dotnet build -v q -nologo EvriTro.csproj
 dotnet build -v q -nologo tests/EvriTro.Tests.csproj
