@@ -73,5 +73,44 @@ namespace DomainVpn.Tests
             }
             listener.Stop();
         }
+
+        // A UDP association whose control connection stays idle past two minutes keeps carrying datagrams.
+        [Fact]
+        public async Task UdpAssociationOutlivesAnIdleControlConnection()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
+            Profile profile = Profile.Dvpn("dns.example", ((IPEndPoint)listener.LocalEndpoint).Port, Device, Secret);
+            using (DvpnGateway gateway = new DvpnGateway(profile, "127.0.0.1", (s, c, h, e) => true))
+            using (UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                gateway.Start();
+                Task node = Task.Run(async () => {
+                    using (TcpClient client = await listener.AcceptTcpClientAsync())
+                    using (SslStream tls = new SslStream(client.GetStream()))
+                    {
+                        await tls.AuthenticateAsServerAsync(new X509Certificate2(Sandbox.Stubs("dns.example.p12"), "evritro"), false, SslProtocols.Tls12, false);
+                        await Read(tls, 5 + 32 + 64 + 1);
+                        await tls.WriteAsync(new byte[] { 0 }, 0, 1);
+                        while (true) { byte[] length = await Read(tls, 2); byte[] body = await Read(tls, length[0] << 8 | length[1]); await tls.WriteAsync(length.Concat(body).ToArray(), 0, 2 + body.Length); }
+                    }
+                });
+                using (NetworkStream stream = await Socks(gateway, gateway.Secret, new byte[] { 1, 0 }))
+                {
+                    await stream.WriteAsync(new byte[] { 5, 3, 0, 1, 0, 0, 0, 0, 0, 0 }, 0, 10);
+                    byte[] reply = await Read(stream, 10);
+                    IPEndPoint relay = new IPEndPoint(IPAddress.Loopback, reply[8] << 8 | reply[9]);
+                    udp.Client.ReceiveTimeout = 5000;
+                    byte[] datagram = { 0, 0, 0, 1, 10, 1, 2, 3, 0, 53, 42 };
+                    foreach (int wait in new[] { 0, 60000, 50000, 15000 })
+                    {
+                        await Task.Delay(wait);
+                        udp.Send(datagram, datagram.Length, relay);
+                        IPEndPoint from = null;
+                        Assert.Equal(datagram, udp.Receive(ref from));
+                    }
+                }
+            }
+            listener.Stop();
+        }
     }
 }
