@@ -36,6 +36,18 @@ namespace DomainVpn.Tests
         }
 
         [Fact]
+        public void SavedProfilesLoadBack()
+        {
+            Sandbox.Use();
+            ProfileStore.Save(Profile.Dvpn("node.org", 443, new string('a', 32), new string('b', 64)));
+            Profile dvpn = ProfileStore.Load();
+            Assert.Equal("dvpn1", dvpn.Protocol);
+            Assert.Equal(new string('b', 64), dvpn.TunnelSecret);
+            ProfileStore.Save(Profile.Parse(Interface + Peer, null));
+            Assert.Equal("vpn.node.org", ProfileStore.Load().Host);
+        }
+
+        [Fact]
         public void DvpnRefusesBadFields()
         {
             string device = new string('a', 32), secret = new string('b', 64);

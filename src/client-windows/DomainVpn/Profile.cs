@@ -79,7 +79,9 @@ namespace DomainVpn {
         }
         public static Profile Load() {
             if(!File.Exists(PathName)) return null;
-            return Profile.Parse(System.Text.Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(PathName),null,DataProtectionScope.CurrentUser)),null);
+            string text=System.Text.Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(PathName),null,DataProtectionScope.CurrentUser));
+            if(text.StartsWith("dvpn1:")) { string[] f=text.Split(':'); return Profile.Dvpn(f[1],int.Parse(f[2]),f[3],f[4]); }
+            return Profile.Parse(text,null);
         }
     }
     public sealed class SystemResolver : IResolver {
