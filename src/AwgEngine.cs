@@ -67,8 +67,7 @@ public sealed class AwgEngine : IEngine {
   }
   try{
    await Run("amneziawg.exe","/installtunnelservice \""+path+"\"",null);
-   Action offlineWait=() => { using(var service=new ServiceController(ServiceName)) service.WaitForStatus(ServiceControllerStatus.Running,TimeSpan.FromSeconds(15)); };
-   await Task.Run(offlineWait);
+   await Task.Run(() => { using(var service=new ServiceController(ServiceName)) service.WaitForStatus(ServiceControllerStatus.Running,TimeSpan.FromSeconds(15)); });
   }catch{
    if(!Exists() && File.Exists(path)) File.Delete(path);
    throw;
@@ -76,8 +75,7 @@ public sealed class AwgEngine : IEngine {
  }
  public async Task Stop(){
   if(Exists()){
-   Action stopWait=() => { using(var service=new ServiceController(ServiceName)){ if(service.Status!=ServiceControllerStatus.Stopped){ if(service.Status!=ServiceControllerStatus.StopPending) service.Stop(); service.WaitForStatus(ServiceControllerStatus.Stopped,TimeSpan.FromSeconds(15)); } } };
-   await Task.Run(stopWait);
+   await Task.Run(() => { using(var service=new ServiceController(ServiceName)){ if(service.Status!=ServiceControllerStatus.Stopped){ if(service.Status!=ServiceControllerStatus.StopPending) service.Stop(); service.WaitForStatus(ServiceControllerStatus.Stopped,TimeSpan.FromSeconds(15)); } } });
    await Run("amneziawg.exe","/uninstalltunnelservice DomainVPN",null);
    for(int i=0;i<20 && Exists();i++) await Task.Delay(250);
    if(Exists()) throw new Exception("Не удалось удалить службу DomainVPN.");

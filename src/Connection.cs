@@ -25,7 +25,7 @@ namespace DomainVpn
                 bool revoked=false;
                 try {
                     State("Проверка DNS"); CleanupRequired=true; await engine.Stop(); CleanupRequired=false;
-                    if (ProfileSource!=null) { var latest=await ProfileSource(false); profile=latest; }
+                    if (ProfileSource!=null) profile=await ProfileSource(false);
                     if (profile==null) throw new Exception("Профиль подключения не получен.");
                     lastControl=now();
                     var ips=await resolver.Resolve(profile.Host); await StartAddress(ips[0]);
@@ -43,8 +43,8 @@ namespace DomainVpn
         private async Task Recover(string[] known, bool failed=false)
         {
             State("Восстановление подключения"); await engine.Stop(); CleanupRequired=false;
-            if (ProfileSource!=null) { var latest=await ProfileSource(failed); profile=latest; known=null; lastControl=now(); }
-            var ips=known ?? await resolver.Resolve(profile.Host); var o=ips.FirstOrDefault(x=>x!=Address) ?? ips[0]; await StartAddress(o);
+            if (ProfileSource!=null) { profile=await ProfileSource(failed); known=null; lastControl=now(); }
+            var ips=known ?? await resolver.Resolve(profile.Host); var other=ips.FirstOrDefault(x=>x!=Address) ?? ips[0]; await StartAddress(other);
         }
         public async Task Tick()
         {
@@ -54,7 +54,7 @@ namespace DomainVpn
                 bool revoked=false;
                 try {
                     if (Status=="Ожидание повторной попытки") { await Recover(null); return; }
-                    var health=await engine.Health(profile.PublicKey); var h=health; var t=h.Handshake ?? h.VerifiedAt ?? started;
+                    var h=await engine.Health(profile.PublicKey); var t=h.Handshake ?? h.VerifiedAt ?? started;
                     if (!h.Running || (now()-t).TotalSeconds>180){ Note("Сервер не отвечает. Запрашиваем подключение заново."); await Recover(null,true); return; }
                     if (h.Handshake.HasValue || h.VerifiedAt.HasValue){ failures=0; State("Подключено"); }
                     if (ProfileSource!=null && (now()-lastControl).TotalSeconds>=30)

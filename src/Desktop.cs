@@ -613,8 +613,8 @@ namespace DomainVpn
                 && !closing && !stopRequested && (!busy || Active);
             primary.Enabled = power.Enabled = canToggle;
             power.AccessibleName = primary.Text + " VPN";
-            AcceptButton = loginCard.Visible ? (IButtonControl)loginButton : (accountView ? (IButtonControl)backButton : primary);
-            CancelButton = Active ? (IButtonControl)primary : null;
+            AcceptButton = loginCard.Visible ? loginButton : (accountView ? backButton : primary);
+            CancelButton = Active ? primary : null;
             serverName.Text = string.IsNullOrEmpty(nodeName) ? "Выберем при подключении" : "Узел " + nodeName;
 
             UpdateTray(state, statusText); UpdateElapsed(); LayoutHeader(); LayoutContent(); UpdateMotion();
@@ -729,7 +729,7 @@ namespace DomainVpn
         }
         async Task Login()
         {
-            string directory = "https://dns.example";
+            string origin = "https://dns.example";
             if (string.IsNullOrWhiteSpace(username.Input.Text)) { username.Invalid = true; username.Input.Focus(); throw new Exception("Введите ваш логин."); }
             if (password.Input.Text.Length == 0) { password.Invalid = true; password.Input.Focus(); throw new Exception("Введите пароль."); }
             if (!SplitEngine.Available)
@@ -739,7 +739,7 @@ namespace DomainVpn
             using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(privateKey);
             Account account = new Account {
                 Protocol = "dvpn1",
-                Origin = directory,
+                Origin = origin,
                 Username = username.Input.Text.Trim(),
                 DeviceId = Guid.NewGuid().ToString("N"),
                 PublicKey = Convert.ToBase64String(privateKey)

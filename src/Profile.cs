@@ -42,7 +42,7 @@ namespace DomainVpn {
                 if(line.Equals("[Peer]",StringComparison.OrdinalIgnoreCase)) { cur=peer; peers++; continue; }
                 int eq=line.IndexOf('=');
                 if(cur==null || eq<1) throw new Exception("Ожидается профиль AmneziaWG в формате .conf.");
-                string key=line.Substring(0,eq).Trim(), value=line.Substring(eq+1).Trim(); string allowed=(object)cur==(object)itf?"PrivateKey Address DNS MTU ListenPort Jc Jmin Jmax S1 S2 H1 H2 H3 H4":"PublicKey PresharedKey AllowedIPs Endpoint PersistentKeepalive";
+                string key=line.Substring(0,eq).Trim(), value=line.Substring(eq+1).Trim(); string allowed=cur==itf?"PrivateKey Address DNS MTU ListenPort Jc Jmin Jmax S1 S2 H1 H2 H3 H4":"PublicKey PresharedKey AllowedIPs Endpoint PersistentKeepalive";
                 if(!allowed.Split(' ').Contains(key,StringComparer.OrdinalIgnoreCase)) throw new Exception("Неподдерживаемый параметр: "+key+". Эта версия принимает профили AWG 1.x без скриптов.");
                 if(cur.ContainsKey(key) || value.Length==0 || value.Any(char.IsControl)) throw new Exception("Повтор или некорректное значение параметра: "+key);
                 cur[key]=value;
@@ -58,10 +58,10 @@ namespace DomainVpn {
             int port; if(!m.Success || !int.TryParse(m.Groups[2].Value,out port) || port<1 || port>65535) throw new Exception("Некорректный Endpoint.");
             Profile p=new Profile { Host=NormalizeHost(string.IsNullOrWhiteSpace(hostOverride)?m.Groups[1].Value:hostOverride), Port=port, PublicKey=peer["PublicKey"] };
             peer["Endpoint"]=p.Host+":"+port; peer["PersistentKeepalive"]="25";
-            StringBuilder text2=new StringBuilder("[Interface]\r\n");
-            foreach(KeyValuePair<string,string> item in itf) text2.AppendLine(item.Key+" = "+item.Value);
-            text2.AppendLine().AppendLine("[Peer]"); foreach(KeyValuePair<string,string> item in peer) text2.AppendLine(item.Key+" = "+item.Value);
-            p.Text=text2.ToString();
+            StringBuilder canonical=new StringBuilder("[Interface]\r\n");
+            foreach(KeyValuePair<string,string> item in itf) canonical.AppendLine(item.Key+" = "+item.Value);
+            canonical.AppendLine().AppendLine("[Peer]"); foreach(KeyValuePair<string,string> item in peer) canonical.AppendLine(item.Key+" = "+item.Value);
+            p.Text=canonical.ToString();
             return p;
         }
         public string ForAddress(string address) {

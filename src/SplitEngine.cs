@@ -70,14 +70,14 @@ namespace DomainVpn
             if (process != null) throw new Exception("Сначала остановите предыдущий процесс VPN.");
             await Task.Run(VerifyBinary);
             AwgEngine.SecureFolder();
-            string macSecret = NewSecret();
+            string apiSecret = NewSecret();
             int port = FreePort();
             Exception startupError = null;
             Dictionary<string, object> config;
             try
             {
                 if (profile.Protocol == "dvpn1") { gateway = new DvpnGateway(profile, ip); gateway.Start(); }
-                config = SplitConfig.Build(profile, ip, settings(), controlHost(), port, macSecret, false, gateway == null ? 0 : gateway.Port, gateway == null ? null : gateway.Secret);
+                config = SplitConfig.Build(profile, ip, settings(), controlHost(), port, apiSecret, false, gateway == null ? 0 : gateway.Port, gateway == null ? null : gateway.Secret);
                 configPath = Path.Combine(AwgEngine.RunFolder, "split-runtime.json");
                 // Remove any stale file from an interrupted run and refuse to replace one created afterwards.
                 if (File.Exists(configPath)) File.Delete(configPath);
@@ -114,7 +114,7 @@ namespace DomainVpn
                     Timeout = TimeSpan.FromSeconds(6),
                     MaxResponseContentBufferSize = 65536
                 };
-                api.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", macSecret);
+                api.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", apiSecret);
 
                 bool ready = false;
                 DateTime deadline = DateTime.UtcNow.AddSeconds(8);
@@ -162,7 +162,7 @@ namespace DomainVpn
                 catch (HttpRequestException) { }
                 catch (TaskCanceledException) { }
                 if (!process.HasExited) process.Kill();
-                if (!await Task.Run(new Func<bool>(delegate { return process.WaitForExit(5000); }))) throw new Exception("Не удалось остановить компонент раздельного туннелирования.");
+                if (!await Task.Run(() => process.WaitForExit(5000))) throw new Exception("Не удалось остановить компонент раздельного туннелирования.");
             }
             if (process != null) { process.Dispose(); process = null; }
             if (job != null) { job.Dispose(); job = null; }
