@@ -4,6 +4,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace DomainVpn {
-  // Estados visuais
+  // Visual states
   internal enum VisualState { Offline, Connecting, Connected, Recovering, Error }
 }
