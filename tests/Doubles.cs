@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 
 namespace DomainVpn.Tests
@@ -13,6 +14,8 @@ namespace DomainVpn.Tests
             string folder = Path.Combine(Path.GetTempPath(), "evritro-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+            // Mono makes the user's DPAPI key at its first use, unguarded: make it once here, before test classes run side by side.
+            ProtectedData.Protect(new byte[1], null, DataProtectionScope.CurrentUser);
         }
         public static void Use() { }
         public static string Stubs(string name) { return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "out", name)); }
